@@ -12,6 +12,17 @@ using Forms = System.Windows.Forms;
 
 namespace BridaNix
 {
+    internal static class Program
+    {
+        [STAThread]
+        private static void Main()
+        {
+            Application.EnableVisualStyles();
+            Application.SetCompatibleTextRenderingDefault(false);
+            Application.Run(new MainForm());
+        }
+    }
+
     internal sealed class MainForm : Form
     {
         private readonly TextBox codeBox = new TextBox();

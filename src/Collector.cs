@@ -80,8 +80,7 @@ namespace BridaNix
             return Save(workDir, "Reliability.txt", "Стабильность системы", text, records);
         }
 
-        // Writes each instance that a WMI query finds as "Property: Value" lines of the properties
-        // it selects, and returns how many there were.
+        // Writes the selected properties of each instance found, and returns how many there were.
         private static int Query(string query, StringBuilder text)
         {
             var properties = Regex.Match(query, "SELECT (.+) FROM").Groups[1].Value.Split(new[] { ", " }, StringSplitOptions.None);

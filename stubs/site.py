@@ -1,7 +1,6 @@
 #!/usr/bin/env python3
-"""Stand-in for the PC-help site's check service, on 127.0.0.1 at the port given: /code hands out
-a code, /check?code= accepts only those, POST /upload keeps the files sent for a code and answers
-with the address of /report/CODE, a page that lists them."""
+"""Stand-in for the PC-help site, on 127.0.0.1 at the port given: /code hands out a code, /check
+accepts only those, /upload keeps the files sent for one, /report/CODE lists them."""
 import email.parser, email.policy, random, string, sys
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 from urllib.parse import parse_qs, urlsplit

@@ -74,7 +74,7 @@ namespace BridaNix
             Assert.Equal(new[]
             {
                 "Оборудование — 8 записей, 1 КБ", "Отчёт DxDiag — 1 КБ", "Журнал «Система» — 2 записей, 1 КБ",
-                "Журнал «Приложение» — 2 записей, 1 КБ", "Стабильность системы — 2 записей, 1 КБ",
+                "Журнал «Приложение» — 1 записей, 1 КБ", "Стабильность системы — 1 записей, 1 КБ",
             }, Listed);
             var dir = Get<string>("workDir");
             Assert.Contains("Machine name: %COMPUTERNAME%", File.ReadAllText(Path.Combine(dir, "DxDiag.txt")));

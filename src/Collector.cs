@@ -74,10 +74,10 @@ namespace BridaNix
 
         public static CollectedFile Reliability(string workDir, Action<string> log)
         {
-            log("Читаем журнал стабильности…");
+            log("Читаем журнал надёжности…");
             var text = new StringBuilder();
             int records = Query("SELECT TimeGenerated, SourceName, ProductName, EventIdentifier, Message FROM Win32_ReliabilityRecords", text);
-            return Save(workDir, "Reliability.txt", "Стабильность системы", text, records);
+            return Save(workDir, "Reliability.txt", "Надёжность системы", text, records);
         }
 
         // Writes the selected properties of each instance found, and returns how many there were.

@@ -26,6 +26,8 @@ namespace BridaNix
         public void Dispose()
         {
             form.Close();
+            var dir = Get<string>("workDir");
+            if (Directory.Exists(dir)) { Directory.Delete(dir, true); }
         }
 
         private T Get<T>(string field)
@@ -74,7 +76,7 @@ namespace BridaNix
             Assert.Equal(new[]
             {
                 "Оборудование — 8 записей, 1 КБ", "Отчёт DxDiag — 1 КБ", "Журнал «Система» — 2 записей, 1 КБ",
-                "Журнал «Приложение» — 1 записей, 1 КБ", "Стабильность системы — 1 записей, 1 КБ",
+                "Журнал «Приложение» — 1 записей, 1 КБ", "Надёжность системы — 1 записей, 1 КБ",
             }, Listed);
             var dir = Get<string>("workDir");
             Assert.Contains("Machine name: %COMPUTERNAME%", File.ReadAllText(Path.Combine(dir, "DxDiag.txt")));

@@ -145,7 +145,7 @@ namespace BridaNix
                 workDir = Collector.WorkDir();
                 var files = new List<CollectedFile>();
                 var problems = new List<string>();
-                var log = new Action<string>(SetStatus);
+                Action<string> log = SetStatus;
                 // Each source is tried on its own so that one failing log only adds to problems
                 // and the rest are still collected; the lists are touched only inside this one
                 // worker delegate, so no locking is needed.
